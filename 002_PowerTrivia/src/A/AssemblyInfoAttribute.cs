@@ -1,0 +1,10 @@
+namespace A
+{
+    using System;
+
+    internal class AssemblyInfoAttribute : Attribute
+    {
+        public AssemblyInfoAttribute(string str) {}
+        
+    }
+}

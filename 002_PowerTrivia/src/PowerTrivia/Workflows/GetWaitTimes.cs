@@ -1,0 +1,122 @@
+using System;
+using System.Activities;
+
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using Microsoft.Xrm.Sdk.Workflow;
+
+namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
+{
+    public class GetWaitCorrect : CodeActivity
+    {
+        #region Arguments
+
+
+        [Output("WaitTime")]
+        public OutArgument<int> OutWaitCorrect { get; set; }
+
+        #endregion
+
+        protected override void Execute(CodeActivityContext executionContext)
+        {
+            try
+            {
+                ITracingService tracer = executionContext.GetExtension<ITracingService>();
+
+                IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
+                if (context != null)
+                    tracer.Trace("In CreateReportV2.cs");
+
+                IOrganizationServiceFactory serviceFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
+                IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
+                if (service != null)
+                    tracer.Trace("Service instantiated");
+
+                Int32 waitTime = 0;
+                var parentConditionSet = new ColumnSet();
+                parentConditionSet.AddColumn("potrv_new_game_name");
+                var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
+                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("potrv_new_game_name");
+                var query = new QueryExpression("potrv_trivia")
+                {
+                    ColumnSet = new ColumnSet("potrv_waitsecondscorrect"),
+                    Criteria = new FilterExpression(LogicalOperator.And)
+                    {
+                        Conditions =
+                            {
+                                new ConditionExpression("potrv_name", ConditionOperator.Equal, parentConditionSearchValue)
+                            }
+                    },
+                    NoLock = true
+                };
+                var results = service.RetrieveMultiple(query).Entities;
+                if (results.Count > 0)
+                {
+                    waitTime = results[0].GetAttributeValue<Int32>("potrv_waitsecondscorrect");
+                }
+                OutWaitCorrect.Set(executionContext, waitTime);
+            }
+            catch 
+            {
+                OutWaitCorrect.Set(executionContext, 1);
+            }
+        }
+    }
+
+
+    public class GetWaitIncorrect : CodeActivity
+    {
+        #region Arguments
+
+
+        [Output("WaitTime")]
+        public OutArgument<int> OutWaitIncorrect { get; set; }
+
+        #endregion
+
+        protected override void Execute(CodeActivityContext executionContext)
+        {
+            try
+            {
+                ITracingService tracer = executionContext.GetExtension<ITracingService>();
+
+                IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
+                if (context != null)
+                    tracer.Trace("In CreateReportV2.cs");
+
+                IOrganizationServiceFactory serviceFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
+                IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
+                if (service != null)
+                    tracer.Trace("Service instantiated");
+
+                Int32 waitTimeInc = 0;
+                var parentConditionSet = new ColumnSet();
+                parentConditionSet.AddColumn("potrv_new_game_name");
+                var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
+                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("potrv_new_game_name");
+                var query = new QueryExpression("potrv_trivia")
+                {
+                    ColumnSet = new ColumnSet("potrv_waitsecondsincorrect"),
+                    Criteria = new FilterExpression(LogicalOperator.And)
+                    {
+                        Conditions =
+                            {
+                                new ConditionExpression("potrv_name", ConditionOperator.Equal, parentConditionSearchValue)
+                            }
+                    },
+                    NoLock = true
+                };
+                var results = service.RetrieveMultiple(query).Entities;
+                if (results.Count > 0)
+                {
+                    waitTimeInc = results[0].GetAttributeValue<Int32>("potrv_waitsecondsincorrect");
+                }
+                OutWaitIncorrect.Set(executionContext, waitTimeInc);
+            }
+            catch
+            {
+                OutWaitIncorrect.Set(executionContext, 1);
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
+{
+    using System;
+    using System.Activities;
+    using Microsoft.Xrm.Sdk;
+    using Microsoft.Xrm.Sdk.Query;
+    using Microsoft.Xrm.Sdk.Workflow;
+    using System.Linq;
+    
+    public class CheckSmsMessage : CodeActivity
+    {
+        #region Input Parameters
+        [Input("SmsMessage")]
+        public InArgument<string> InSmsMessage
+        {
+            get; set;
+        }
+        #endregion
+
+        #region Output Parameters
+        [Output("IsGameStartMessage")]
+        public OutArgument<bool> OutIsGameStartMessage
+        {
+            get; set;
+        }
+        
+        [Output("IsTopMessage")]
+        public OutArgument<bool> OutIsTopMessage
+        {
+            get; set;
+        }
+        
+        [Output("IsScoreMessage")]
+        public OutArgument<bool> OutIsScoreMessage
+        {
+            get; set;
+        }
+        
+        [Output("Game")]
+        [ReferenceTarget("potrv_game")]
+        public OutArgument<EntityReference> OutGame
+        {
+            get; set;
+        }
+        
+        #endregion
+        protected override void Execute(CodeActivityContext executionContext)
+        {
+            try
+            {
+                var tracer = executionContext.GetExtension<ITracingService>();
+                IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
+                if(context != null)
+                    tracer.Trace("Context Retrieved");
+                IOrganizationServiceFactory serviceFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
+                IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
+                if (service != null)
+                    tracer.Trace("Service Retrieved");
+
+                bool isStart = false;
+                bool isTop = false;
+                bool isScore = false;
+
+                var query = new QueryExpression()
+                {
+                    EntityName = "potrv_game",
+                    Criteria = new FilterExpression()
+                    {
+                        FilterOperator = LogicalOperator.And,
+                        Conditions =
+                        {
+                            new ConditionExpression("potrv_smsincode", ConditionOperator.Equal, InSmsMessage.Get(executionContext).ToLower().Trim()),
+                        }
+                    },
+                    NoLock = true
+                };
+                var games = service.RetrieveMultiple(query).Entities;
+                if( games.Count > 0 )
+                {
+                    var game_name = games[0].GetAttributeValue<string>("potrv_name");
+                    OutGame.Set(executionContext, new EntityReference("potrv_game", games.First().Id));
+                    isStart = true;
+                } 
+                else
+                {
+                    var secondQuery = new QueryExpression()
+                    {
+                        EntityName = "potrv_game",
+                        Criteria = new FilterExpression()
+                        {
+                            FilterOperator = LogicalOperator.And,
+                            Conditions =
+                            {
+                                new ConditionExpression("potrv_topincode", ConditionOperator.Equal, InSmsMessage.Get(executionContext).ToLower().Trim()),
+                            }
+                        },
+                        NoLock = true
+                    };
+                    var topGames = service.RetrieveMultiple(secondQuery).Entities;
+                    if( topGames.Count > 0) 
+                    {
+                        var topGameName = topGames[0].GetAttributeValue<string>("potrv_name");
+                        OutGame.Set(executionContext, new EntityReference("potrv_game", topGames.First().Id));
+                        isTop = true;
+                    } 
+                    else
+                    {
+                        var thirdQuery = new QueryExpression()
+                        {
+                            EntityName = "potrv_game",
+                            Criteria = new FilterExpression()
+                            {
+                                FilterOperator = LogicalOperator.And,
+                                Conditions =
+                                {
+                                    new ConditionExpression("potrv_scoreincode", ConditionOperator.Equal, InSmsMessage.Get(executionContext).ToLower().Trim()),
+                                }
+                            },
+                            NoLock = true
+                        };
+                        var scoreGames = service.RetrieveMultiple(thirdQuery).Entities;
+                        if (scoreGames.Count > 0)
+                        {
+                            var scoreGameName = scoreGames[0].GetAttributeValue<string>("potrv_name");
+                            OutGame.Set(executionContext, new EntityReference("potrv_game", scoreGames.First().Id));
+                            isScore = true;
+                        }
+                    }
+                }
+
+                OutIsGameStartMessage.Set(executionContext, isStart);
+                OutIsTopMessage.Set(executionContext, isTop);
+                OutIsScoreMessage.Set(executionContext, isScore);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(ex.ToString());
+            }
+        }
+
+    }
+}
