@@ -50,7 +50,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
 
                 string sourceurlval = sourceurl.Get(executionContext);
                 var splitUrl = sourceurlval.Split('.');
-                if (splitUrl[0] != "http://")
+                if (!splitUrl[0].StartsWith("http://"))
                 {
                     sourceurlval = string.Format("http://{0}", sourceurlval);
                 }
