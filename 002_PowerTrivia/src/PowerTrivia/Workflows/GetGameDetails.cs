@@ -15,7 +15,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
         [Input("GameName")]
         public InArgument<string> InGame { get; set; }
 
-        [Output("GameRef"), ReferenceTarget("potrv_game")]
+        [Output("GameRef"), ReferenceTarget("pwr_game")]
         public OutArgument<EntityReference> OutGame { get; set; }
 
         [Output("FormURL")]
@@ -54,9 +54,9 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         "potrv_webformname");
                     var outputGame = TriviaHelpers.getGame(inputGameName, cs, service);
                     stringToInclude = "TIME RETRIEVAL:";
-                    DateTime waitTime = DateTime.Now + TimeSpan.FromMinutes(outputGame.GetAttributeValue<Int32>("potrv_timelimitsec"));
+                    DateTime waitTime = DateTime.Now + TimeSpan.FromSeconds(outputGame.GetAttributeValue<Int32>("potrv_timelimitsec"));
                     OutTimeCorrect.Set(executionContext, waitTime);
-                    DateTime waitTimeInc = DateTime.Now + TimeSpan.FromMinutes(outputGame.GetAttributeValue<Int32>("potrv_waitsecondsincorrect"));
+                    DateTime waitTimeInc = DateTime.Now + TimeSpan.FromSeconds(outputGame.GetAttributeValue<Int32>("potrv_waitsecondsincorrect"));
                     OutTimeIncorrect.Set(executionContext, waitTimeInc);
                     stringToInclude += " URL:";
                     OutForm.Set(executionContext, outputGame.GetAttributeValue<string>("potrv_webformname"));
@@ -66,7 +66,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     EntityReference blank = new EntityReference();
                     blank.Id = Guid.Empty;
                     blank.Name = "";
-                    blank.LogicalName = "potrv_game";
+                    blank.LogicalName = "pwr_game";
                     outputRef = blank;
                     OutTimeCorrect.Set(executionContext, DateTime.Now);
                     OutTimeIncorrect.Set(executionContext, DateTime.Now);
@@ -110,11 +110,11 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 tracer.Trace("Service instantiated");
             string inputGameName = InGame.Get(executionContext);
 
-            var messagesToDisplay = TriviaHelpers.getGameMessages(inputGameName, service, 99935003);
+            var messagesToDisplay = TriviaHelpers.getGameMessages(inputGameName, service, PowerTrivia_MessageType.WebformInitialMessage);
 
             if (messagesToDisplay.Count > 0)
             {
-                OutMessage.Set(executionContext, messagesToDisplay[0].GetAttributeValue<string>("potrv_beforestepcontent"));
+                OutMessage.Set(executionContext, messagesToDisplay[0].GetAttributeValue<string>("pt_messagetext"));
             }
             else
             {

@@ -34,17 +34,17 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 Int32 waitTime = 0;
                 var parentConditionSet = new ColumnSet();
-                parentConditionSet.AddColumn("potrv_new_game_name");
+                parentConditionSet.AddColumn("pwr_game");
                 var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
-                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("potrv_new_game_name");
-                var query = new QueryExpression("potrv_trivia")
+                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("pwr_game");
+                var query = new QueryExpression("pwr_game")
                 {
                     ColumnSet = new ColumnSet("potrv_waitsecondscorrect"),
                     Criteria = new FilterExpression(LogicalOperator.And)
                     {
                         Conditions =
                             {
-                                new ConditionExpression("potrv_name", ConditionOperator.Equal, parentConditionSearchValue)
+                                new ConditionExpression("pwr_name", ConditionOperator.Equal, parentConditionSearchValue)
                             }
                     },
                     NoLock = true
@@ -91,17 +91,17 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 Int32 waitTimeInc = 0;
                 var parentConditionSet = new ColumnSet();
-                parentConditionSet.AddColumn("potrv_new_game_name");
+                parentConditionSet.AddColumn("pwr_game");
                 var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
-                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("potrv_new_game_name");
-                var query = new QueryExpression("potrv_trivia")
+                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("pwr_game");
+                var query = new QueryExpression("pwr_game")
                 {
                     ColumnSet = new ColumnSet("potrv_waitsecondsincorrect"),
                     Criteria = new FilterExpression(LogicalOperator.And)
                     {
                         Conditions =
                             {
-                                new ConditionExpression("potrv_name", ConditionOperator.Equal, parentConditionSearchValue)
+                                new ConditionExpression("pwr_name", ConditionOperator.Equal, parentConditionSearchValue)
                             }
                     },
                     NoLock = true

@@ -93,7 +93,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 if (player != null && (player.LogicalName == "lead" || player.LogicalName == "contact"))
                 {
                     var leadQuery = new QueryExpression(player.LogicalName);
-                    var leadCol = new ColumnSet("potrv_choicegame", "potrv_countoffasleads", "potrv_countofwronganswers", "potrv_countofcorrectanswers", "potrv_lastphonenumber");
+                    var leadCol = new ColumnSet("pwr_game", "potrv_countoffasleads", "potrv_countofwronganswers", "potrv_countofcorrectanswers", "potrv_lastphonenumber");
                     var lead = service.Retrieve(player.LogicalName, player.Id, leadCol);
                     if (player.LogicalName == "lead")
                     {
@@ -106,9 +106,9 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         OutContact.Set(executionContext, player);
                     }
 
-                    if (lead.GetAttributeValue<string>("potrv_choicegame") != game)
+                    if (lead.GetAttributeValue<string>("pwr_game") != game)
                     {
-                        lead["potrv_choicegame"] = game;
+                        lead["pwr_game"] = game;
                         lead["potrv_countoffasleads"] = 0;
                         lead["potrv_countofwronganswers"] = 0;
                         lead["potrv_countofcorrectanswers"] = 0;

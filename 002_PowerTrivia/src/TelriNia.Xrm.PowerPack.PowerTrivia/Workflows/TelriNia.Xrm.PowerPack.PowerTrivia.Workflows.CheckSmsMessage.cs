@@ -37,7 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
         }
         
         [Output("Game")]
-        [ReferenceTarget("potrv_game")]
+        [ReferenceTarget("pwr_game")]
         public OutArgument<EntityReference> OutGame
         {
             get; set;
@@ -63,7 +63,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 var query = new QueryExpression()
                 {
-                    EntityName = "potrv_game",
+                    EntityName = "pwr_game",
                     Criteria = new FilterExpression()
                     {
                         FilterOperator = LogicalOperator.And,
@@ -78,14 +78,14 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 if( games.Count > 0 )
                 {
                     var game_name = games[0].GetAttributeValue<string>("potrv_name");
-                    OutGame.Set(executionContext, new EntityReference("potrv_game", games.First().Id));
+                    OutGame.Set(executionContext, new EntityReference("pwr_game", games.First().Id));
                     isStart = true;
                 } 
                 else
                 {
                     var secondQuery = new QueryExpression()
                     {
-                        EntityName = "potrv_game",
+                        EntityName = "pwr_game",
                         Criteria = new FilterExpression()
                         {
                             FilterOperator = LogicalOperator.And,
@@ -100,14 +100,14 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     if( topGames.Count > 0) 
                     {
                         var topGameName = topGames[0].GetAttributeValue<string>("potrv_name");
-                        OutGame.Set(executionContext, new EntityReference("potrv_game", topGames.First().Id));
+                        OutGame.Set(executionContext, new EntityReference("pwr_game", topGames.First().Id));
                         isTop = true;
                     } 
                     else
                     {
                         var thirdQuery = new QueryExpression()
                         {
-                            EntityName = "potrv_game",
+                            EntityName = "pwr_game",
                             Criteria = new FilterExpression()
                             {
                                 FilterOperator = LogicalOperator.And,
@@ -122,7 +122,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         if (scoreGames.Count > 0)
                         {
                             var scoreGameName = scoreGames[0].GetAttributeValue<string>("potrv_name");
-                            OutGame.Set(executionContext, new EntityReference("potrv_game", scoreGames.First().Id));
+                            OutGame.Set(executionContext, new EntityReference("pwr_game", scoreGames.First().Id));
                             isScore = true;
                         }
                     }

@@ -66,10 +66,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     if (Sender.LogicalName == "lead" || Sender.LogicalName == "contact")
                     {
                         var personcol = new ColumnSet();
-                        personcol.AddColumn("mobilephone");
+                        personcol.AddColumn("pwr_game");
                         sender = service.Retrieve(Sender.LogicalName, Sender.Id, personcol);
 
-                        getgamename = sender.GetAttributeValue<string>("mobilephone");
+                        getgamename = sender.GetAttributeValue<string>("pwr_game");
 
                     }
                     else
@@ -82,8 +82,8 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     {
 
                         var leadingametitlecol = new ColumnSet();
-                        leadingametitlecol.AddColumn("powertrivia_title");
-                        string game = TriviaHelpers.getGame(Sender, leadingametitlecol, service).GetAttributeValue<string>("powertrivia_title");
+                        leadingametitlecol.AddColumn("pwr_name");
+                        string game = TriviaHelpers.getGame(Sender, leadingametitlecol, service).GetAttributeValue<string>("pwr_name");
 
                         bool isPlaying = game == getgamename;
                         OutIsPlaying.Set(executionContext, isPlaying);

@@ -146,7 +146,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                         if (DailyStart.Count > 0)
                         {
-                            dailystart = DailyStart[0].GetAttributeValue<string>("powertrivia_smsmessage");
+                            dailystart = DailyStart[0].GetAttributeValue<string>("pt_messagetext");
                         }
 
                         OutGameOver.Set(executionContext, false);
@@ -171,7 +171,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                         if (GameUnplay.Count > 0)
                         {
-                            unplay = GameUnplay[0].GetAttributeValue<string>("powertrivia_smsmessage");
+                            unplay = GameUnplay[0].GetAttributeValue<string>("pt_messagetext");
                         }
 
                         OutGameOver.Set(executionContext, false);

@@ -131,7 +131,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
             //Retrieve messages corresponding with a specific game
             var queryMessages = new QueryExpression("pwr_message");
-            queryMessages.ColumnSet = new ColumnSet("pwr_messageid", "pwr_messagetype");
+            queryMessages.ColumnSet = new ColumnSet("pwr_messageid", "pwr_messagetype", "pt_messagetext");
 
 
             var filterMessages = new FilterExpression();
@@ -174,7 +174,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 //Retrieve messages corresponding with a specific game
                 var queryMessages = new QueryExpression("pwr_message");
-                queryMessages.ColumnSet = new ColumnSet("pwr_messageid", "pwr_messagetype");
+                queryMessages.ColumnSet = new ColumnSet("pwr_messageid", "pwr_messagetype", "pt_messagetext");
 
 
                 var filterMessages = new FilterExpression();

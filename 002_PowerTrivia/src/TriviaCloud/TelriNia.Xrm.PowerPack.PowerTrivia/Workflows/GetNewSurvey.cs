@@ -68,10 +68,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows {
                     FailedAt += "Found Contact";
                 }
 
-                var record = service.Retrieve(entityLogicalName, id, new ColumnSet("posp_name"));
-                TriviaHelpers.GetGameRef(record.GetAttributeValue<string>("posp_name"), service);
+                var record = service.Retrieve(entityLogicalName, id, new ColumnSet("pwr_game"));
+                TriviaHelpers.GetGameRef(record.GetAttributeValue<string>("pwr_game"), service);
 
-                if (record.GetAttributeValue<string>("posp_name") == InTriviaName.Get(executionContext))
+                if (record.GetAttributeValue<string>("pwr_game") == InTriviaName.Get(executionContext))
                 {
                     var FinishedSurveys = new QueryExpression("posp_triviasurvey");
                     FinishedSurveys.ColumnSet = new ColumnSet(new string[] { "posp_triviagameid", "posp_contactid" });
