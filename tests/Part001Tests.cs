@@ -115,16 +115,23 @@ namespace PowerPack.Tests
             }
         }
 
-        private static LicenseKeyStatus ThroughPlugin(Caller caller)
+        /// <summary>The services CRM hands a plug-in, as the calling plug-in passes them on.</summary>
+        private static IServiceProvider Provider(Host host)
         {
-            var host = new Host(new Entity[0]);
-            IServiceProvider provider = host.Context.GetPluginContextProperties().GetServiceProvider(host.Context.GetDefaultPluginContext());
-            return new LicenseKeyStatus(new ConfigEntityInfo { EntityName = "ppds_configsettings", NameField = "ppds_name", ValueField = "ppds_value" }, "Bitly", provider, caller);
+            return host.Context.GetPluginContextProperties().GetServiceProvider(host.Context.GetDefaultPluginContext());
+        }
+
+        private static LicenseKeyStatus ThroughPlugin(Caller caller, Host host)
+        {
+            return new LicenseKeyStatus(new ConfigEntityInfo { EntityName = "ppds_configsettings", NameField = "ppds_name", ValueField = "ppds_value" }, "Bitly", Provider(host), caller);
         }
 
         [Fact]
         public void ValidationRefusesAKeyNotSignedByItsOwner()
         {
+            var key = new LicenseKey(ForgedKey());
+            Assert.True(key.ExpirationDate > DateTime.UtcNow);
+            Assert.Equal(128, key.Signature.Length);
             Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ValidateKeyGetExpirationDate(ForgedKey(), Guid.NewGuid(), "powerpack", "Bitly"));
         }
 
@@ -134,12 +141,25 @@ namespace PowerPack.Tests
             var host = new Host(new Entity[0]);
             var ex = Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ConfirmRegistration(KeyInfo, "Bitly", Guid.NewGuid(), "powerpack", host.Service));
             Assert.Equal(ExpectedOneUpdate, ex.Message);
+            Assert.Equal(ExpectedOneUpdate, Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ConfirmRegistration(KeyInfo, "Bitly", Provider(host))).Message);
+        }
+
+        [Fact]
+        public void StoredKeyIsReadNewestFirstAndOlderCopiesDeleted()
+        {
+            Entity older = Rec("ppds_configsettings", ("ppds_name", "LicenseKey"), ("ppds_value", "older"), ("modifiedon", DateTime.UtcNow.AddDays(-2)));
+            Entity newest = Rec("ppds_configsettings", ("ppds_name", "LicenseKey"), ("ppds_value", ForgedKey()), ("modifiedon", DateTime.UtcNow.AddDays(-1)));
+            var host = new Host(new[] { older, newest });
+            LicenseKeyStatus status = ThroughPlugin(new Caller(), host);
+            Assert.False(status.Success);
+            Assert.Equal("block incorrect", status.ErrorMessage);
+            Assert.Equal(newest.Id, host.Context.CreateQuery("ppds_configsettings").Single().Id);
         }
 
         [Fact]
         public void CallerWithoutKeyLeavesTheFeatureNotRegistered()
         {
-            LicenseKeyStatus status = ThroughPlugin(new Caller());
+            LicenseKeyStatus status = ThroughPlugin(new Caller(), new Host(new Entity[0]));
             Assert.True(status.Success);
             Assert.Equal("NotRegistered", status.Status);
             Assert.Equal("This feature is not registered for this organization.", status.StatusMessage);
@@ -150,7 +170,7 @@ namespace PowerPack.Tests
         public void CallerWithForgedKeyIsRefusedAndTheKeyHandedOnToSave()
         {
             var caller = new Caller { Key = ForgedKey() };
-            LicenseKeyStatus status = ThroughPlugin(caller);
+            LicenseKeyStatus status = ThroughPlugin(caller, new Host(new Entity[0]));
             Assert.False(status.Success);
             Assert.False(status.CurrentRegistrationConfirmed);
             Assert.Equal(caller.Key, caller.Saved);
