@@ -129,10 +129,11 @@ namespace PowerPack.Tests
         [Fact]
         public void ValidationRefusesAKeyNotSignedByItsOwner()
         {
-            var key = new LicenseKey(ForgedKey());
+            string forged = ForgedKey();
+            var key = new LicenseKey(forged);
             Assert.True(key.ExpirationDate > DateTime.UtcNow);
             Assert.Equal(128, key.Signature.Length);
-            Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ValidateKeyGetExpirationDate(ForgedKey(), Guid.NewGuid(), "powerpack", "Bitly"));
+            Assert.ThrowsAny<Exception>(() => LicenseKeyStatus.ValidateKeyGetExpirationDate(forged, Guid.NewGuid(), "powerpack", "Bitly"));
         }
 
         [Fact]
