@@ -188,6 +188,7 @@ namespace PowerPack.Tests
             var host = new Host(new Entity[0]);
             Assert.Equal("http://www.example.com", host.Run(new Bitly(), null, ("sourceurl", "www.example.com"))["bitlyUrl"]);
             Assert.Equal("http://www.example.com", host.Run(new Bitly(), null, ("sourceurl", "http://www.example.com"))["bitlyUrl"]);
+            Assert.Equal("https://www.example.com", host.Run(new Bitly(), null, ("sourceurl", "https://www.example.com"))["bitlyUrl"]);
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
 
                 string sourceurlval = sourceurl.Get(executionContext);
                 var splitUrl = sourceurlval.Split('.');
-                if (!splitUrl[0].StartsWith("http://"))
+                if (!splitUrl[0].StartsWith("http://") && !splitUrl[0].StartsWith("https://"))
                 {
                     sourceurlval = string.Format("http://{0}", sourceurlval);
                 }
@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
 
                     bool haveValidValues = false;
                 var configResultsDefault = GetConfigEntries(bitlyUserNameObject, service);
-                if (configResultsDefault.Entities.Count > 0 && configResultsDefault[0].Attributes[bitlyUserNameObject.ValueField] != null)
+                if (configResultsDefault.Entities.Count > 0 && configResultsDefault[0].GetAttributeValue<object>(bitlyUserNameObject.ValueField) != null)
                 {
                     LicenseKeyStatus licenseKeyStatusDefault = new LicenseKeyStatus(bitlyUserNameObject, "Bitly", context.OrganizationId, context.OrganizationName, service);
                     if (licenseKeyStatusDefault.CurrentRegistrationConfirmed)
@@ -115,7 +115,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
                 {
                 //Check for overrides
                 var configResultsOverrides = GetConfigEntries(bitlyUserNameObjectPPDS, service);
-                if (configResultsOverrides.Entities.Count > 0 && configResultsOverrides[0].Attributes[bitlyUserNameObjectPPDS.ValueField] != null)
+                if (configResultsOverrides.Entities.Count > 0 && configResultsOverrides[0].GetAttributeValue<object>(bitlyUserNameObjectPPDS.ValueField) != null)
                 {
                     LicenseKeyStatus licenseKeyStatus = new LicenseKeyStatus(bitlyUserNameObjectPPDS, "Bitly", context.OrganizationId, context.OrganizationName, service);
                     if (licenseKeyStatus.CurrentRegistrationConfirmed)
@@ -257,8 +257,9 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
                 Stream DataStream = response.GetResponseStream();
                 reader = new StreamReader(DataStream);
                 var responseFromServer = reader.ReadToEnd();
+                response.Close();
                 BitlyShortenBody x = DeSerializeJSON<BitlyShortenBody>(responseFromServer);
-                if (x != null && x.statusCode == "OK")
+                if (x != null && x.statusText == "OK")
                 {
                     if (x.data != null)
                     {
@@ -267,7 +268,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
                     }
                 }
             }
-            return url;
+            return Uri.UnescapeDataString(url);
         }
 
         private T DeSerializeJSON<T>(string inputString)
