@@ -1,8 +1,11 @@
 using System;
+using System.Activities;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using CrmHost;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Workflow;
 using TelriNia.Xrm.PowerPack.PowerTrivia.Workflows;
 using Xunit;
 using static PowerPack.Tests.Crm;
@@ -104,6 +107,7 @@ namespace PowerPack.Tests
             Assert.Equal("signup", outputs["OutForm"]);
             Assert.InRange((DateTime)outputs["OutTimeCorrect"] - before, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(40));
             Assert.InRange((DateTime)outputs["OutTimeIncorrect"] - before, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(20));
+            Assert.Equal(new EntityReference("pwr_game", Guid.Empty), org.Host().Run(new GetGameRef(), null, ("InGame", "Nope"))["OutGame"]);
         }
 
         [Theory]
@@ -124,6 +128,9 @@ namespace PowerPack.Tests
             Host host = org.Host(org.Response(org.Contact, org.Game, 1, 0));
             Assert.Equal("m999350002", host.Run(new GetNextQuestionMessage(), null, ("InContact", org.Contact.ToEntityReference()))["OutMessage"]);
             Assert.Contains("Neither a Lead nor a Contact", Assert.ThrowsAny<Exception>(() => host.Run(new GetNextQuestionMessage(), null)).Message);
+            Assert.Equal("m999350003", host.Run(new GetNextQuestionMessage(), null, ("InLead", org.Lead.ToEntityReference()))["OutMessage"]);
+            host = org.Host(org.Response(org.Lead, org.Game, 1, 0));
+            Assert.Equal("m999350003", host.Run(new GetNextQuestionMessage(), null, ("InContact", org.Contact.ToEntityReference()))["OutMessage"]);
         }
     }
 
@@ -212,6 +219,16 @@ namespace PowerPack.Tests
             Assert.Equal(org.Contact.ToEntityReference(), outputs["OutContact"]);
             Assert.Equal("GAME_ERROR. NOT A LEAD OR A CONTACT.", host.Run(new GetSMSIsLead(), fromLead.ToEntityReference())["OutGameName"]);
         }
+
+        [Fact]
+        public void EveryActivityNamesEachOutputOnce()
+        {
+            foreach (Type type in typeof(TriviaHelpers).Assembly.GetTypes().Where(t => typeof(CodeActivity).IsAssignableFrom(t)))
+            {
+                var names = type.GetProperties().Select(p => p.GetCustomAttribute<OutputAttribute>()?.Name).Where(n => n != null).ToList();
+                Assert.Equal(names.Distinct(), names);
+            }
+        }
     }
 
     public class SleepTests
@@ -221,7 +238,7 @@ namespace PowerPack.Tests
         private Entity Schedule(double startHours, double endHours)
         {
             return Rec("powertrivia_daily_schedule", ("powertrivia_trivia_campaignid", org.Game.ToEntityReference()),
-                ("powertrivia_ScheduledStart", DateTime.UtcNow.AddHours(startHours)), ("powertrivia_ScheduledEnd", DateTime.UtcNow.AddHours(endHours)));
+                ("powertrivia_scheduledstart", DateTime.UtcNow.AddHours(startHours)), ("powertrivia_scheduledend", DateTime.UtcNow.AddHours(endHours)));
         }
 
         private IDictionary<string, object> Sleep(params Entity[] records)

@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
         private InArgument<EntityReference> contact;
         private OutArgument<string> message;
         
-        public static System.Random rng = new System.Random();
+        public static System.Random rng = System.Random.Shared;
 		
 		/// <summary>
 		/// Input parameter for: Lead
@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     correct = 0;
                     retry = false;
 
-                    if (leadResponses.Entities.First().GetAttributeValue<int>(TriviaResponseIndex.LogicalName) > 0)
+                    if (leadResponses.Entities.Count > 0 && leadResponses.Entities.First().GetAttributeValue<int>(TriviaResponseIndex.LogicalName) > 0)
                     {
                         retry = true;
                     }
@@ -180,7 +180,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     retry = false;
 
 
-                    if (contactResponses.Entities.First().GetAttributeValue<int>(TriviaResponseIndex.LogicalName) > 0)
+                    if (contactResponses.Entities.Count > 0 && contactResponses.Entities.First().GetAttributeValue<int>(TriviaResponseIndex.LogicalName) > 0)
                     {
                         retry = true;
                     }

@@ -37,7 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             string inGame = InGame.Get(executionContext);
 
             var messages = TriviaHelpers.getGameMessages(inGame, service, 999350007);
-            OutMessage.Set(executionContext, messages.First().GetAttributeValue<string>("pt_messagetext"));
+            OutMessage.Set(executionContext, messages.FirstOrDefault()?.GetAttributeValue<string>("pt_messagetext"));
         }
     }
 }

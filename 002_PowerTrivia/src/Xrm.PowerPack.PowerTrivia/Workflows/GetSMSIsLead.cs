@@ -26,11 +26,11 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
         [Output("GameName")]
         public OutArgument<string> OutGameName { get; set; }
 
-        [Output("Regarding")]
+        [Output("RegardingLead")]
         [ReferenceTarget("lead")]
         public OutArgument<EntityReference> OutLead { get; set; }
 
-        [Output("Regarding")]
+        [Output("RegardingContact")]
         [ReferenceTarget("contact")]
         public OutArgument<EntityReference> OutContact { get; set; }
 
@@ -78,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     }
 
                     //Check to see if this lead/contact is playing anything that time
-                    if (!string.IsNullOrEmpty(getgamename))
+                    if (sender.LogicalName != null && !string.IsNullOrEmpty(getgamename))
                     {
 
                         var leadingametitlecol = new ColumnSet();

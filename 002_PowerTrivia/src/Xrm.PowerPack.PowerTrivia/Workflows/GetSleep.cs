@@ -71,10 +71,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 //Check if this is currently included in any Day's schedule.
                 var schedQuery = new QueryExpression("powertrivia_daily_schedule");
-                schedQuery.ColumnSet = new ColumnSet(new string[] { "powertrivia_ScheduledStart", "powertrivia_ScheduledEnd" });
+                schedQuery.ColumnSet = new ColumnSet(new string[] { "powertrivia_scheduledstart", "powertrivia_scheduledend" });
                 var schedFilter = new FilterExpression();
                 schedFilter.AddCondition("powertrivia_trivia_campaignid", ConditionOperator.Equal, triviagameid);
-                schedQuery.Orders.Add(new OrderExpression("powertrivia_ScheduledStart", OrderType.Ascending));
+                schedQuery.Orders.Add(new OrderExpression("powertrivia_scheduledstart", OrderType.Ascending));
                 schedQuery.Criteria.AddFilter(schedFilter);
                 schedQuery.NoLock = true;
 
@@ -85,7 +85,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     //Schedules are available.
 
                     //Get first schedule time to start the game.
-                    DateTime firstScheduleStart = Schedules[0].GetAttributeValue<DateTime>("powertrivia_ScheduledStart").ToUniversalTime();
+                    DateTime firstScheduleStart = Schedules[0].GetAttributeValue<DateTime>("powertrivia_scheduledstart").ToUniversalTime();
 
                     //check if this is before the first schedule time
                     if (nowUTC < firstScheduleStart)
@@ -101,8 +101,8 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         foreach (Entity Sched in Schedules)
                         {
                             //condition: There is an uncompleted Schedule currently happening, and the game has not been completed
-                            if ((nowUTC >= Sched.GetAttributeValue<DateTime>("powertrivia_ScheduledStart").ToUniversalTime()) 
-                                && (nowUTC <= Sched.GetAttributeValue<DateTime>("powertrivia_ScheduledEnd").ToUniversalTime()))
+                            if ((nowUTC >= Sched.GetAttributeValue<DateTime>("powertrivia_scheduledstart").ToUniversalTime()) 
+                                && (nowUTC <= Sched.GetAttributeValue<DateTime>("powertrivia_scheduledend").ToUniversalTime()))
                             {
                                 scenario = 2;
                                 returnTime = DateTime.Now.ToLocalTime();
@@ -110,10 +110,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                             }
 
                             //condition: There is a future schedule, and the game has not been completed
-                            if (nowUTC < Sched.GetAttributeValue<DateTime>("powertrivia_ScheduledStart").ToUniversalTime())
+                            if (nowUTC < Sched.GetAttributeValue<DateTime>("powertrivia_scheduledstart").ToUniversalTime())
                             {
                                 scenario = 3;
-                                returnTime = Sched.GetAttributeValue<DateTime>("powertrivia_ScheduledStart").ToLocalTime();
+                                returnTime = Sched.GetAttributeValue<DateTime>("powertrivia_scheduledstart").ToLocalTime();
                                 break; //Get out of the loop and return
                             }
 

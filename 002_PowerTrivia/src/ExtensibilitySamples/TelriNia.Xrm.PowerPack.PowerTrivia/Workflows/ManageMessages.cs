@@ -12,7 +12,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
     public class GetMessages : CodeActivity
     {
 
-        public static System.Random rng = new System.Random();
+        public static System.Random rng = System.Random.Shared;
 
         [Input("GameName")]
         public InArgument<string> InGame { get; set; }
@@ -114,6 +114,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     CorrectMessage.Set(executionContext, "All right!");
                 }
 
+                currentOperation = "IncorrectMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.SurveyIncorrect);
                 if (messages.Count > 0)
                 {
@@ -125,6 +126,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     IncorrectMessage.Set(executionContext, "Maybe next time");
                 }
 
+                currentOperation = "AlreadyPlayingMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.UserAlreadyPlaying);
                 if (messages.Count > 0)
                 {
@@ -138,6 +140,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
 
 
+                currentOperation = "WaitMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.Wait);
                 if (messages.Count > 0)
                 {
@@ -151,6 +154,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
 
 
+                currentOperation = "NotExistScoreMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.ScoreNotEnoughPoints);
                 if (messages.Count > 0)
                 {
@@ -163,6 +167,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 }
 
 
+                currentOperation = "PerfectMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.PerfectScore);
                 if (messages.Count > 0)
                 {
@@ -174,6 +179,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     PerfectMessage.Set(executionContext, "Yes, you're correct (congrats to you)");
                 }
 
+                currentOperation = "GameOverMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.GameOver);
                 if (messages.Count > 0)
                 {
@@ -185,6 +191,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     GameOverMessage.Set(executionContext, "This concludes the competition.");
                 }
 
+                currentOperation = "WebformInitialMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.WebformInitialMessage);
                 if (messages.Count > 0)
                 {
@@ -196,6 +203,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     WebformInitialMessage.Set(executionContext, "Thanks for playing!  Were you called?  (*Wait when the game starts)");
                 }
 
+                currentOperation = "RescheduleMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.SurveyReschedule);
                 if (messages.Count > 0)
                 {
@@ -209,6 +217,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 //FirstSurveyMessage
 
+                currentOperation = "FirstSurveyMessage";
                 messages = TriviaHelpers.getGameMessages(gameName, service, PowerTrivia_MessageType.SurveyInitial);
                 if (messages.Count > 0)
                 {
@@ -220,9 +229,9 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     FirstSurveyMessage.Set(executionContext, "Hello, time for one mystery question!");
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                throw new Exception("error in get messages " + currentOperation);
+                throw new Exception("error in get messages " + currentOperation, ex);
             }
             
         }

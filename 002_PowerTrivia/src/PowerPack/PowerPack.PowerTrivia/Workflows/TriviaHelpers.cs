@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk;
 using System.Activities;
@@ -7,6 +8,8 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 {
     public class TriviaHelpers
     {
+        private const string GameNotFound = "The game you entered does not exist, or you do not have access to that game.";
+
         public TriviaHelpers()
         { }
 
@@ -28,7 +31,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault() ?? throw new Exception(GameNotFound);
 
             return game;
         }
@@ -51,7 +54,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault() ?? throw new Exception(GameNotFound);
 
             return game;
         }
@@ -68,7 +71,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault() ?? throw new Exception(GameNotFound);
 
             return game;
         }
@@ -85,7 +88,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault() ?? throw new Exception(GameNotFound);
 
             return game;
         }
@@ -101,7 +104,9 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault();
+            if (game == null)
+                return null;
             EntityReference gameRef = new EntityReference { Id = game.Id, LogicalName = game.LogicalName };
 
             return gameRef;
@@ -127,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             query.Criteria.AddFilter(filter);
             query.NoLock = true;
 
-            var game = service.RetrieveMultiple(query).Entities[0];
+            var game = service.RetrieveMultiple(query).Entities.FirstOrDefault() ?? throw new Exception(GameNotFound);
 
             //Retrieve messages corresponding with a specific game
             var queryMessages = new QueryExpression("pwr_message");
