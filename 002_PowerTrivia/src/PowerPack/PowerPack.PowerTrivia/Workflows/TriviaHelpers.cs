@@ -170,7 +170,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
             if(gameResult.Count < 1)
             {
-                throw new Exception("The game you entered does not exist, or you do not have access to that game.");
+                throw new Exception(GameNotFound);
             }
 
             try
