@@ -36,7 +36,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
             string inGame = InGame.Get(executionContext);
 
-            var messages = TriviaHelpers.getGameMessages(inGame, service, 999350007);
+            var messages = TriviaHelpers.getGameMessages(inGame, service, PowerTrivia_MessageType.UserAlreadyPlaying);
             OutMessage.Set(executionContext, messages.FirstOrDefault()?.GetAttributeValue<string>("pt_messagetext"));
         }
     }

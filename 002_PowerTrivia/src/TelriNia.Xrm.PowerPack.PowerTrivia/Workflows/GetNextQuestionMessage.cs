@@ -210,7 +210,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 if (correct == 10)
                 {
-                    var GameMessageGeneric = TriviaHelpers.getGameMessages(game, orgService, 999350006);
+                    var GameMessageGeneric = TriviaHelpers.getGameMessages(game, orgService, PowerTrivia_MessageType.PerfectScore);
                     OutMessage.Set(executionContext, GameMessageGeneric[rng.Next(GameMessageGeneric.Count)].GetAttributeValue<string>(TriviaTemplateDescription.LogicalName));
                 }
                 else if(correct == 5)
@@ -225,12 +225,12 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 }
                 else if (retry)
                 {
-                    var GameMessageFail = TriviaHelpers.getGameMessages(game, orgService, 999350002);
+                    var GameMessageFail = TriviaHelpers.getGameMessages(game, orgService, PowerTrivia_MessageType.SurveyCorrect);
                     OutMessage.Set(executionContext, GameMessageFail[rng.Next(GameMessageFail.Count)].GetAttributeValue<string>(TriviaTemplateDescription.LogicalName));
                 }
                 else
                 {
-                    var GameMessageFail = TriviaHelpers.getGameMessages(game, orgService, 999350003);
+                    var GameMessageFail = TriviaHelpers.getGameMessages(game, orgService, PowerTrivia_MessageType.SurveyIncorrect);
                     OutMessage.Set(executionContext, GameMessageFail[rng.Next(GameMessageFail.Count)].GetAttributeValue<string>(TriviaTemplateDescription.LogicalName));
                 }
             }

@@ -142,7 +142,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         //This is before the first schedule time
 
                         string dailystart = "";
-                        var DailyStart =  TriviaHelpers.getGameMessages(game, service, 999350000);
+                        var DailyStart =  TriviaHelpers.getGameMessages(game, service, PowerTrivia_MessageType.GameStart);
 
                         if (DailyStart.Count > 0)
                         {
@@ -167,7 +167,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         //There exists a schedule available, and the game has not been completed
 
                         string unplay = "";
-                        var GameUnplay = TriviaHelpers.getGameMessages(game, service, 999350014);
+                        var GameUnplay = TriviaHelpers.getGameMessages(game, service, PowerTrivia_MessageType.SurveyReschedule);
 
                         if (GameUnplay.Count > 0)
                         {
