@@ -145,7 +145,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
                 }
                 else
                 {
-                    bitlyUrl.Set(executionContext, sourceurlval.ToString());
+                    bitlyUrl.Set(executionContext, sourceurlval);
                 }
             }
 
@@ -197,7 +197,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
                 entityRequest.EntityFilters = EntityFilters.Entity;
                 entityRequest.LogicalName = configEntity.EntityName;
 
-                RetrieveEntityResponse entityResponse = (RetrieveEntityResponse)crmService.Execute(entityRequest);
+                crmService.Execute(entityRequest);
             }
             catch (Exception)
             {

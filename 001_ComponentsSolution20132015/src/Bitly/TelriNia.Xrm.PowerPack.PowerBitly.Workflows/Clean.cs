@@ -41,7 +41,7 @@ namespace TelriNia.Xrm.PowerPack.PowerBitly.Workflows
 
                 string fieldValue = FieldtoClean.Get(executionContext);
                 var fieldToReturn = Regex.Replace(fieldValue, @"(http|https|ftp)\://([a-zA-Z0-9\.\-]+(\:[a-zA-Z0-9\.&amp;%\$\-]+)*@)*(((25[0-5]|2[0-4][0-9]|[0-2]?[0-9]?[0-9])\.){3}(25[0-5]|2[0-4][0-9]|[0-2]?[0-9]?[0-9])|([a-zA-Z0-9\-]+\.)*[a-zA-Z0-9\-]+\.(com|edu|gov|int|mil|net|org|biz|arpa|info|name|pro|aero|coop|museum|[a-zA-Z]{2}))(\:[0-9]+)*(/($|[a-zA-Z0-9\.\,\?\'\\\+&amp;%\$#\=~_\-]+))*", "");
-                CleanedField.Set(executionContext, fieldToReturn.ToString());
+                CleanedField.Set(executionContext, fieldToReturn);
             }
             catch (Exception ex)
             {

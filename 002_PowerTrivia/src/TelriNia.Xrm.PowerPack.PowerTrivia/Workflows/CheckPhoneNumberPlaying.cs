@@ -92,7 +92,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 EntityReference player = (session.GetAttributeValue<EntityReference>("potrv_boardsessionoption") == null) ? new EntityReference() : session.GetAttributeValue<EntityReference>("potrv_boardsessionoption");
                 if (player != null && (player.LogicalName == "lead" || player.LogicalName == "contact"))
                 {
-                    var leadQuery = new QueryExpression(player.LogicalName);
                     var leadCol = new ColumnSet("pwr_game", "potrv_countoffasleads", "potrv_countofwronganswers", "potrv_countofcorrectanswers", "potrv_lastphonenumber");
                     var lead = service.Retrieve(player.LogicalName, player.Id, leadCol);
                     if (player.LogicalName == "lead")

@@ -77,7 +77,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 var games = service.RetrieveMultiple(query).Entities;
                 if( games.Count > 0 )
                 {
-                    var game_name = games[0].GetAttributeValue<string>("potrv_name");
                     OutGame.Set(executionContext, new EntityReference("pwr_game", games.First().Id));
                     isStart = true;
                 } 
@@ -99,7 +98,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     var topGames = service.RetrieveMultiple(secondQuery).Entities;
                     if( topGames.Count > 0) 
                     {
-                        var topGameName = topGames[0].GetAttributeValue<string>("potrv_name");
                         OutGame.Set(executionContext, new EntityReference("pwr_game", topGames.First().Id));
                         isTop = true;
                     } 
@@ -121,7 +119,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         var scoreGames = service.RetrieveMultiple(thirdQuery).Entities;
                         if (scoreGames.Count > 0)
                         {
-                            var scoreGameName = scoreGames[0].GetAttributeValue<string>("potrv_name");
                             OutGame.Set(executionContext, new EntityReference("pwr_game", scoreGames.First().Id));
                             isScore = true;
                         }

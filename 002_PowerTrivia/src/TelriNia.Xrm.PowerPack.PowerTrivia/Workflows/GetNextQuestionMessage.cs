@@ -123,7 +123,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                     var leadResponses = orgService.RetrieveMultiple(query);
 
-                    var count = leadResponses.TotalRecordCount;
                     correct = 0;
                     retry = false;
 
@@ -174,7 +173,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                     var contactResponses = orgService.RetrieveMultiple(query);
 
-                    var count = contactResponses.TotalRecordCount;
 
                     correct = 0;
                     retry = false;

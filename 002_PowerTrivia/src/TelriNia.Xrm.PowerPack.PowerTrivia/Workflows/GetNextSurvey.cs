@@ -114,7 +114,6 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows {
                     debug = (debug + ("Entity set" + " - Contact in Progress"));
                 }
                 var responseRecord = orgService.Retrieve(regardingEntityName, regardingId, new ColumnSet(TriviaRegardingObjectType.PrimaryIdAttribute));
-                var cols = new ColumnSet(TriviaRegardingObjectType.PrimaryIdAttribute);
                 var game = TriviaHelpers.GetGameRef(responseRecord.GetAttributeValue<string>(TriviaRegardingObjectType.PrimaryIdAttribute),orgService);
                 
                 // Lookup Completed Surveys

@@ -74,7 +74,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
             //Create the OrganizationService
             IOrganizationServiceFactory serviceFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
-            IOrganizationService service = serviceFactory.CreateOrganizationService(new Guid?(context.UserId));
+            IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
 
             if (service != null)
             {
