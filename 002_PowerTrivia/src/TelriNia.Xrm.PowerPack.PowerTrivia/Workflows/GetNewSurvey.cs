@@ -103,11 +103,11 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows {
 
                     FailedAt += "Found Surveys";
 
-                    var Surveys1 = ResultSurveys.Where(c => !FinishedContacts.Contains(new EntityReference("posp_survey", c.Id))).ToList();
+                    var UnfinishedSurveys = ResultSurveys.Where(c => !FinishedContacts.Contains(new EntityReference("posp_survey", c.Id))).ToList();
 
-                    if (Surveys1.Count > 0)
+                    if (UnfinishedSurveys.Count > 0)
                     {
-                        EntityReference SelectedSurveyRef = new EntityReference("posp_survey", Surveys1[r.Next(Surveys1.Count)].Id);
+                        EntityReference SelectedSurveyRef = new EntityReference("posp_survey", UnfinishedSurveys[r.Next(UnfinishedSurveys.Count)].Id);
 
                         if(SelectedSurveyRef != null)
                             OutSurvey.Set(executionContext, SelectedSurveyRef);

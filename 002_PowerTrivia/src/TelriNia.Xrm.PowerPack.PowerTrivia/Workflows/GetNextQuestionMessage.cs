@@ -77,12 +77,12 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
             try
             {
                 // Create a tracing service.
-                ITracingService service = executionContext.GetExtension<ITracingService>();
+                ITracingService tracingService = executionContext.GetExtension<ITracingService>();
                 IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
 
                 if (context != null)
                 {
-                    service.Trace("Starting Execution");
+                    tracingService.Trace("Starting Execution");
                 }
 
                 // Create organization service
@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                 if (orgService != null)
                 {
-                    service.Trace("Organization Service Created");
+                    tracingService.Trace("Organization Service Created");
                 }
 
                 bool retry = false;

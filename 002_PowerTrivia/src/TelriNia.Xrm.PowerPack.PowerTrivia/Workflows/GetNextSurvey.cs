@@ -82,17 +82,17 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows {
         /// <param name="executionContext">The execution context.</param>
         protected override void Execute(CodeActivityContext executionContext) {
             // Create a tracing service.
-            ITracingService service = executionContext.GetExtension<ITracingService>();
+            ITracingService tracingService = executionContext.GetExtension<ITracingService>();
             IWorkflowContext context = executionContext.GetExtension<IWorkflowContext>();
             if ((context != null)) {
-                service.Trace("Starting Execution");
+                tracingService.Trace("Starting Execution");
             }
             OutSurvey.Set(executionContext, null);
             // Create organization service
             IOrganizationServiceFactory factory = executionContext.GetExtension<IOrganizationServiceFactory>();
             IOrganizationService orgService = factory.CreateOrganizationService(context.UserId);
             if ((orgService != null)) {
-                service.Trace("Organization Service Created");
+                tracingService.Trace("Organization Service Created");
             }
             string debug = "";
             global::System.Random rnd = new global::System.Random();

@@ -61,13 +61,13 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                 {
                     var senderCol = new ColumnSet();
                     senderCol.AddColumn("sender");
-                    Entity SMSActivityNumber = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, senderCol);
-                    EntityReference Sender = SMSActivityNumber.GetAttributeValue<EntityReference>("sender") != null ? SMSActivityNumber.GetAttributeValue<EntityReference>("sender") : new EntityReference();
-                    if (Sender.LogicalName == "lead" || Sender.LogicalName == "contact")
+                    Entity smsActivity = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, senderCol);
+                    EntityReference senderRef = smsActivity.GetAttributeValue<EntityReference>("sender") != null ? smsActivity.GetAttributeValue<EntityReference>("sender") : new EntityReference();
+                    if (senderRef.LogicalName == "lead" || senderRef.LogicalName == "contact")
                     {
                         var personcol = new ColumnSet();
                         personcol.AddColumn("pwr_game");
-                        sender = service.Retrieve(Sender.LogicalName, Sender.Id, personcol);
+                        sender = service.Retrieve(senderRef.LogicalName, senderRef.Id, personcol);
 
                         getgamename = sender.GetAttributeValue<string>("pwr_game");
 
@@ -83,7 +83,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
 
                         var leadingametitlecol = new ColumnSet();
                         leadingametitlecol.AddColumn("pwr_name");
-                        string game = TriviaHelpers.getGame(Sender, leadingametitlecol, service).GetAttributeValue<string>("pwr_name");
+                        string game = TriviaHelpers.getGame(senderRef, leadingametitlecol, service).GetAttributeValue<string>("pwr_name");
 
                         bool isPlaying = game == getgamename;
                         OutIsPlaying.Set(executionContext, isPlaying);

@@ -190,24 +190,24 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                         QueryExpression NoScheduleAvailable = new QueryExpression("powertrivia_gamequeue");
                         NoScheduleAvailable.ColumnSet = new ColumnSet("powertrivia_smsmessage", "powertrivia_won");
 
-                        FilterExpression NoScheduleAvailableCaf = new FilterExpression();
-                        NoScheduleAvailableCaf.AddCondition("powertrivia_trivia_campaignid", ConditionOperator.Equal, triviagameid);
-                        NoScheduleAvailableCaf.AddCondition("powertrivia_won", ConditionOperator.Equal, 999350012);
-                        NoScheduleAvailable.Criteria.AddFilter(NoScheduleAvailableCaf);
+                        FilterExpression NoScheduleAvailableFilter = new FilterExpression();
+                        NoScheduleAvailableFilter.AddCondition("powertrivia_trivia_campaignid", ConditionOperator.Equal, triviagameid);
+                        NoScheduleAvailableFilter.AddCondition("powertrivia_won", ConditionOperator.Equal, 999350012);
+                        NoScheduleAvailable.Criteria.AddFilter(NoScheduleAvailableFilter);
                         NoScheduleAvailable.NoLock = true;
 
 
                         var NoScheduleWinners = service.RetrieveMultiple(NoScheduleAvailable).Entities;
-                        string endedMessage2 = "Game Over";
+                        string endedMessage = "Game Over";
 
                         if (NoScheduleWinners.Count > 0)
                         {
-                            endedMessage2 = NoScheduleWinners[0].GetAttributeValue<string>("powertrivia_smsmessage");
+                            endedMessage = NoScheduleWinners[0].GetAttributeValue<string>("powertrivia_smsmessage");
                         }
 
                         OutGameOver.Set(executionContext, true);
                         OutRescheduleBool.Set(executionContext, false);
-                        OutRescheduleMessage.Set(executionContext, endedMessage2);
+                        OutRescheduleMessage.Set(executionContext, endedMessage);
 
                         break;
 

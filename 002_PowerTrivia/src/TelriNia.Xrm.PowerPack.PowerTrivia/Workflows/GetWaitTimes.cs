@@ -33,10 +33,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     tracer.Trace("Service instantiated");
 
                 Int32 waitTime = 0;
-                var parentConditionSet = new ColumnSet();
-                parentConditionSet.AddColumn("pwr_game");
-                var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
-                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("pwr_game");
+                var playerColumns = new ColumnSet();
+                playerColumns.AddColumn("pwr_game");
+                var player = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, playerColumns);
+                var gameName = player.GetAttributeValue<string>("pwr_game");
                 var query = new QueryExpression("pwr_game")
                 {
                     ColumnSet = new ColumnSet("potrv_waitsecondscorrect"),
@@ -44,7 +44,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     {
                         Conditions =
                             {
-                                new ConditionExpression("pwr_name", ConditionOperator.Equal, parentConditionSearchValue)
+                                new ConditionExpression("pwr_name", ConditionOperator.Equal, gameName)
                             }
                     },
                     NoLock = true
@@ -90,10 +90,10 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     tracer.Trace("Service instantiated");
 
                 Int32 waitTimeInc = 0;
-                var parentConditionSet = new ColumnSet();
-                parentConditionSet.AddColumn("pwr_game");
-                var parentQuestionToSearch = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, parentConditionSet);
-                var parentConditionSearchValue = parentQuestionToSearch.GetAttributeValue<string>("pwr_game");
+                var playerColumns = new ColumnSet();
+                playerColumns.AddColumn("pwr_game");
+                var player = service.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, playerColumns);
+                var gameName = player.GetAttributeValue<string>("pwr_game");
                 var query = new QueryExpression("pwr_game")
                 {
                     ColumnSet = new ColumnSet("potrv_waitsecondsincorrect"),
@@ -101,7 +101,7 @@ namespace TelriNia.Xrm.PowerPack.PowerTrivia.Workflows
                     {
                         Conditions =
                             {
-                                new ConditionExpression("pwr_name", ConditionOperator.Equal, parentConditionSearchValue)
+                                new ConditionExpression("pwr_name", ConditionOperator.Equal, gameName)
                             }
                     },
                     NoLock = true
